@@ -997,9 +997,10 @@ namespace DraveNor
                             continue;
 
                         string dongleVer = string.Format("{0:D}.{1:D}.{2:D}", buffer[0], buffer[1], buffer[2]);
-                        // A match breaks out to success. A mismatch or failed read keeps polling
-                        // until the 60 s limit.
-                        if (new Version(Common.Info.dongle_version) == new Version(dongleVer))
+                        // A match with the part's target (speaker_version for the wired headset)
+                        // breaks out to success. A mismatch or failed read keeps polling until
+                        // the 60 s limit.
+                        if (new Version((is_wireless_updating_way || is_dg_req_update) ? Common.Info.dongle_version : Common.Info.speaker_version) == new Version(dongleVer))
                             break;
                     }
                 }
@@ -1116,6 +1117,8 @@ namespace DraveNor
                     OnUpdateLabelText(labelUpdateprogress, "100%", 0);
                 }
                 is_dg_req_update = false;
+                // Index 0 is the last step, so a wired headset flashed alone clears its flag too.
+                is_spk_req_update = false;
             }
 
             if (!is_dg_req_update && !is_spk_req_update && !is_dsp_req_update)

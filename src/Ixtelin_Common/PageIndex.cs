@@ -1,0 +1,11 @@
+namespace Ixtelin_Common
+{
+    /// <summary>
+    /// The page the program shows after the updater closes.
+    /// </summary>
+    public enum PageIndex
+    {
+        Close,
+        FormCongratulation
+    }
+}
