@@ -26,6 +26,7 @@ namespace DraveNor
         private bool is_wireless_updating_way;
         private bool is_dongle_connected;
         private bool is_headset_connected;
+        private bool is_layout_shifted;
         private Point lastPoint;
         private IContainer components;
         private CustomerFirmwareUpdater.MyButton buttonCancel;
@@ -129,7 +130,8 @@ namespace DraveNor
                     Thread.Sleep(500);
                     if (!is_wireless_updating_way)
                     {
-                        is_dongle_connected = CheckDongleOrHeadsetConnection(true);
+                        // The page detects again, and so compares a headset plugged in first.
+                        InitializeControlDatas();
                     }
                 }
                 else
@@ -418,7 +420,7 @@ namespace DraveNor
 
             string dongleVer = string.Format("{0:D}.{1:D}.{2:D}", buffer[0], buffer[1], buffer[2]);
             OnUpdateLabelText(label_dgl_curr_ver, Localization.ResourceStr.dongleversion + dongleVer, 0);
-            labelStep1.ForeColor = Common.lightgray;
+            this.Invoke(new Action(() => labelStep1.ForeColor = Common.lightgray));
 
             // Each query to the dongle is separated by a 20 ms delay.
             ActionsCommandsLib.Delay(20f);
@@ -434,14 +436,14 @@ namespace DraveNor
                 return;
 
             string speakerVer = string.Format("{0:D}.{1:D}.{2:D}", buffer[0], buffer[1], buffer[2]);
-            labelStep2.ForeColor = Common.lightgray;
+            this.Invoke(new Action(() => labelStep2.ForeColor = Common.lightgray));
 
             ActionsCommandsLib.Delay(20f);
             if (!IsSpeakerInCharging())
                 return;
             // Step 3 greys out only when the speaker reports that it is charging. The update
             // refuses to start without that.
-            labelStep3.ForeColor = Common.lightgray;
+            this.Invoke(new Action(() => labelStep3.ForeColor = Common.lightgray));
 
             Array.Clear(buffer, 0, 4);
             ActionsCommandsLib.Delay(20f);
@@ -476,10 +478,10 @@ namespace DraveNor
 
                 this.BackgroundImage = Properties.Resources.Carol_firmware_updater_v0_1;
 
-                // Lines 434–442 shift by a fixed amount. Because this runs after every detection,
-                // repeated detections shift the labels again each time.
-                if (Common.Info.dongle_pid == "0570")
+                // The rows move up once, and later detections leave them in place.
+                if (Common.Info.dongle_pid == "0570" && !is_layout_shifted)
                 {
+                    is_layout_shifted = true;
                     label_dgl_curr_ver.Location = new Point(label_dgl_curr_ver.Location.X, label_dgl_curr_ver.Location.Y - 30);
                     label_dgl_tgt_ver.Location = new Point(label_dgl_tgt_ver.Location.X, label_dgl_tgt_ver.Location.Y - 30);
                     label_spk_curr_ver.Location = new Point(label_spk_curr_ver.Location.X, label_spk_curr_ver.Location.Y - 30);

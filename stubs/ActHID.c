@@ -56,7 +56,7 @@ static int write_state(const char *key, const char *value)
 {
     const char *path = getenv("ACTHID_STATE");
     FILE *file = path ? fopen(path, "r") : NULL;
-    char text[8192] = "", line[256];
+    char text[8192] = "", line[256], temporary[4096];
     size_t keylen = strlen(key);
     if (!file)
         return 0;
@@ -67,11 +67,13 @@ static int write_state(const char *key, const char *value)
         strncat(text, line, sizeof text - strlen(text) - 1);
     }
     fclose(file);
-    file = fopen(path, "w");
+    /* The new state replaces the file whole, so that a reader never sees it half written. */
+    snprintf(temporary, sizeof temporary, "%s.new", path);
+    file = fopen(temporary, "w");
     if (!file)
         return 0;
     fputs(text, file);
-    return fclose(file) == 0;
+    return fclose(file) == 0 && rename(temporary, path) == 0;
 }
 
 static int flag(const char *key)

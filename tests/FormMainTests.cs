@@ -39,6 +39,7 @@ namespace DraveNor.Tests
             Common.Info.speaker_fw_path = Image("speaker.bin", Common.Info.speaker_version);
             Common.Info.dsp_fw_path = Image("dsp.bin", Common.Info.dsp_version);
             Common.NextPage = PageIndex.Close;
+            Control.CheckForIllegalCrossThreadCalls = true;
         }
 
         [TearDown]
@@ -222,6 +223,10 @@ namespace DraveNor.Tests
             Assert.That(Find<Label>("labelStep1").Visible && Find<Label>("labelStep1").Text == ResourceStr.connectdongletoport);
             Assert.That(Find<Label>("labelPromptMessage").Visible, Is.False);
             Assert.That(Find<Button>("buttonUpdate").Enabled, Is.False);
+
+            Parts(Wired("1.2.0", "1.2.0"));
+            SendDeviceChange(true, DonglePath);
+            Assert.That(Find<Button>("buttonUpdate").Enabled);
         }
 
         [Test]
