@@ -1,5 +1,3 @@
-#define TRACE
-
 namespace DraveNor
 {
     using System;
