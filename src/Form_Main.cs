@@ -69,8 +69,7 @@ namespace DraveNor
             this.SetStyle(ControlStyles.AllPaintingInWmPaint, true);
             this.SetStyle(ControlStyles.DoubleBuffer, true);
 
-            CLocalize localize = CLocalize.getInstance();
-            Thread.CurrentThread.CurrentUICulture = localize.getCulture();
+            Thread.CurrentThread.CurrentUICulture = CLocalize.getInstance().getCulture();
 
             labelHeader.Text = this.Text = string.Format(Localization.ResourceStr.Title, Common.Info.product_name.ToUpper());
             labelHeader.ForeColor = Common.greendarktheme;
@@ -265,8 +264,7 @@ namespace DraveNor
         {
             if (this.InvokeRequired)
             {
-                Action<Label, string, int> action = new Action<Label, string, int>(OnUpdateLabelText);
-                this.Invoke(action, new object[] { lab, text, state });
+                this.Invoke(new Action<Label, string, int>(OnUpdateLabelText), lab, text, state);
                 return;
             }
 
@@ -511,8 +509,7 @@ namespace DraveNor
                 if (is_dsp_req_update)
                     update_compo_counter++;
 
-                int speakerState = (is_spk_req_update || is_dsp_req_update) ? 1 : 0;
-                OnUpdateLabelText(label_spk_tgt_ver, Localization.ResourceStr.newver + Common.Info.speaker_version + "-" + Common.Info.dsp_version, speakerState);
+                OnUpdateLabelText(label_spk_tgt_ver, Localization.ResourceStr.newver + Common.Info.speaker_version + "-" + Common.Info.dsp_version, (is_spk_req_update || is_dsp_req_update) ? 1 : 0);
 
                 if (is_dg_req_update || is_spk_req_update || is_dsp_req_update)
                 {
@@ -602,8 +599,8 @@ namespace DraveNor
             this.Cursor = Cursors.WaitCursor;
             isUpdating = true;
 
-            ushort vid = 0;
-            ushort pid = 0;
+            ushort vid;
+            ushort pid;
             if (!is_wireless_updating_way && !is_dg_req_update)
             {
                 vid = Convert.ToUInt16(Common.Info.device_vid, 16);
@@ -826,19 +823,17 @@ namespace DraveNor
 
         private void timer_update_progress_Tick(object sender, EventArgs e)
         {
-            int nProgress;
             // The flashing library writes its status as ANSI text into the shared mapping.
             // Progress ticks are only numeric when that text starts with a digit; other status
             // text is ignored on this tick.
             string progressText = Marshal.PtrToStringAnsi(m_pMem);
-            Regex digitStart = new Regex("^[0-9]");
-            if (!digitStart.IsMatch(progressText))
+            if (!Regex.IsMatch(progressText, "^[0-9]"))
                 return;
 
             // The text is parsed with the current culture, and the fraction is dropped when cast
             // to int.
             double progress = double.Parse(progressText);
-            nProgress = (int)progress;
+            int nProgress = (int)progress;
 
             if (is_wireless_updating_way)
             {
@@ -897,8 +892,8 @@ namespace DraveNor
         {
             ActionsCommandsLib.Delay(5000f);
 
-            ushort vid = 0;
-            ushort pid = 0;
+            ushort vid;
+            ushort pid;
             // This must pick the same VID/PID as OnStartUpdate, because the part that was just
             // flashed is the one that re-enumerates.
             if (!is_wireless_updating_way && !is_dg_req_update)
@@ -920,8 +915,7 @@ namespace DraveNor
             {
                 ActionsCommandsLib.Delay(1000f);
                 mDongleHandle = ActionsCommandsLib.OpenDevice(vid, pid, 0);
-                TimeSpan openElapsed = DateTime.Now - openStart;
-                if (mDongleHandle == IntPtr.Zero && openElapsed.TotalSeconds > 30d)
+                if (mDongleHandle == IntPtr.Zero && (DateTime.Now - openStart).TotalSeconds > 30d)
                 {
                     e.Result = false;
                     return;
@@ -932,8 +926,7 @@ namespace DraveNor
             while (true)
             {
                 ActionsCommandsLib.Delay(300f);
-                TimeSpan checkElapsed = DateTime.Now - checkStart;
-                if (checkElapsed.TotalSeconds > 60d)
+                if ((DateTime.Now - checkStart).TotalSeconds > 60d)
                 {
                     e.Result = false;
                     return;
@@ -983,7 +976,7 @@ namespace DraveNor
 
                 if (device_index == 0)
                 {
-                    bool gotVersion = false;
+                    bool gotVersion;
                     // In wired mode, once the dongle is done, the headset is read with the device
                     // version query on the device VID/PID.
                     if (is_wireless_updating_way || is_dg_req_update)
